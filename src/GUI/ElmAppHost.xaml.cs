@@ -60,7 +60,8 @@ public partial class ElmAppHost : UserControl
                                     appClosedCancellationToken,
                                     startArguments,
                                     bundledBotsTrees,
-                                    importArtifactPath: ImportArtifactPathViaDialog,
+                                    // The server calls this off the UI thread, and the file dialog must open on it.
+                                    importArtifactPath: () => Dispatcher.Invoke(ImportArtifactPathViaDialog),
                                     startWindowsForPlayer);
 
                                 var webView = WebViewFromServer(Server);
