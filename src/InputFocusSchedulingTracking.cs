@@ -56,7 +56,7 @@ public class InputFocusSchedulingTracking : IInputFocusScheduling
     public Result<string, RequestInputFocusResponse> RequestInputFocus(TimeSpan maximumWaitTime)
     {
         // Counted before waiting, so requests that fail or throw are included in the count.
-        inputFocusRequestCount++;
+        Interlocked.Increment(ref inputFocusRequestCount);
 
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 

@@ -77,9 +77,11 @@ public partial class BotWebBrowser : UserControl, IDisposable
 
         WebView = webView;
 
-        LocationControl.SetNewLocation = (location) =>
+        // Awaited rather than waited on: the location control calls this on the UI thread, which
+        // also raises InitializationCompleted.
+        LocationControl.SetNewLocation = async (location) =>
         {
-            WaitCoreWebView2Async().Wait();
+            await WaitCoreWebView2Async();
 
             Dispatcher.Invoke(() =>
             {
