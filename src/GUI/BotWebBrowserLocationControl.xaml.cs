@@ -98,7 +98,7 @@ public partial class BotWebBrowserLocationControl : UserControl
 
     private void NewLocationComboBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if ((e.Key is Key.Return || e.Key is Key.Return) && !NewLocationComboBox.IsDropDownOpen)
+        if (e.Key is Key.Return && !NewLocationComboBox.IsDropDownOpen)
         {
             UserInputSubmit();
         }
