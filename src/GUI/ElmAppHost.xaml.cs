@@ -64,9 +64,7 @@ public partial class ElmAppHost : UserControl
                                     importArtifactPath: () => Dispatcher.Invoke(ImportArtifactPathViaDialog),
                                     startWindowsForPlayer);
 
-                                var webView = WebViewFromServer(Server);
-
-                                return webView;
+                                return WebViewFromServer(Server);
                             });
                     });
             });
