@@ -42,13 +42,13 @@ namespace BotLab.Client.InterProcessCommunication
         {
             // Scaling to milliseconds before dividing keeps precision, and BigInteger keeps
             // timestamp × 1000 from overflowing a long.
-            var beforeBigInt = System.Numerics.BigInteger.Multiply(Stopwatch.GetTimestamp(), 1000);
+            var timestampTimes1000 = System.Numerics.BigInteger.Multiply(Stopwatch.GetTimestamp(), 1000);
 
             // With Frequency 10,000,000 and timestamp 25,000,000, this gives 25,000,000,000 /
             // 10,000,000 = 2500 ms.
-            var beforeDiv = beforeBigInt / new System.Numerics.BigInteger(Stopwatch.Frequency);
+            var milliseconds = timestampTimes1000 / new System.Numerics.BigInteger(Stopwatch.Frequency);
 
-            return System.TimeSpan.FromMilliseconds((long)beforeDiv);
+            return System.TimeSpan.FromMilliseconds((long)milliseconds);
         }
     }
 }
